@@ -26,6 +26,7 @@ namespace EvdeVik.Helpers
             Directory.CreateDirectory(Path.Combine(basePath, "Salary"));
             Directory.CreateDirectory(Path.Combine(basePath, "Leave"));
             Directory.CreateDirectory(Path.Combine(basePath, "Alerts"));
+            Directory.CreateDirectory(Path.Combine(basePath, "AttendancePush"));
             Directory.CreateDirectory(Path.Combine(basePath, "BulkDocumentJob"));
 
             Log.Logger = new LoggerConfiguration()
@@ -66,6 +67,16 @@ namespace EvdeVik.Helpers
                 .WriteTo.Logger(lc => lc.Filter.ByIncludingOnly(LogEvent => LogEvent.Properties.ContainsKey("EventId") && LogEvent.Properties["EventId"].ToString().Contains("\"3\""))
                     .WriteTo.File(
                         Path.Combine(basePath, "Alerts", $"{DateTime.Now:dd-MM-yyyy}_log.txt"),
+                        rollingInterval: RollingInterval.Infinite,
+                        rollOnFileSizeLimit: false,
+                        fileSizeLimitBytes: 1L * 1024 * 1024 * 1024, // 1 GB cap
+                        retainedFileCountLimit: 31,
+                        shared: true,
+                            outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss} [{Level}] {Message}{NewLine}{Exception}"))
+
+                .WriteTo.Logger(lc => lc.Filter.ByIncludingOnly(LogEvent => LogEvent.Properties.ContainsKey("EventId") && LogEvent.Properties["EventId"].ToString().Contains("\"5\""))
+                    .WriteTo.File(
+                        Path.Combine(basePath, "AttendancePush", $"{DateTime.Now:dd-MM-yyyy}_log.txt"),
                         rollingInterval: RollingInterval.Infinite,
                         rollOnFileSizeLimit: false,
                         fileSizeLimitBytes: 1L * 1024 * 1024 * 1024, // 1 GB cap

@@ -29,8 +29,6 @@ namespace EvdeVik.Jobs.AttendanceJob
 
         public async Task Execute(IJobExecutionContext context)
         {
-            // AttendancePush uses event id 5, which no file sink in SerilogConfig selects, so
-            // these messages are not written to any of its files.
             _logger.LogInformation(LogEvents.AttendancePush, "AttendancePushJob Started at {Time}", DateTime.Now);
             try
             {

@@ -1,0 +1,1 @@
+SELECT AttendenceUrl, UserName, Password, DownloadForDaysBack, GUID FROM AttendanceDevice;

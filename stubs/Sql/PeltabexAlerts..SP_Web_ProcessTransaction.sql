@@ -1,0 +1,1 @@
+UPDATE Alerts SET Status = @Status, Remark = @Remark WHERE Transaction_Id = @Transaction_Id;

@@ -1,0 +1,1 @@
+UPDATE AlertTray SET TrayStatus = @TrayStatus, Mode = @Mode, Remark = @remark WHERE TrayId = @TrayId;
