@@ -9,7 +9,7 @@ run="$PWD/stubs/run"
 if ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
     apt-get update -qq && apt-get install -y -qq python3-aiosmtpd
 fi
-dotnet build EvdeVik.slnx -nologo -v q
+dotnet build EvdeVik.slnx -nologo -v q -clp:ErrorsOnly
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
@@ -19,7 +19,6 @@ until (: > /dev/tcp/127.0.0.1/5080) 2>/dev/null; do
     kill -0 "${pids[0]}" || exit 1
     sleep 1
 done
-mkdir -p "$run/mail"
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" &
 pids+=($!)
 cp "$run/FirebaseCredentialsHrproSheduler.json" src/bin/Debug/net10.0/
