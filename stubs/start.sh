@@ -9,7 +9,7 @@ run="$PWD/stubs/run"
 if ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
     apt-get update -qq && apt-get install -y -qq python3-aiosmtpd
 fi
-dotnet build EvdeVik.slnx -nologo -v q -clp:ErrorsOnly
+dotnet build EvdeVik.slnx -nologo -v q -clp:"ErrorsOnly;NoSummary"
 
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
