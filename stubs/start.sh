@@ -24,6 +24,9 @@ pids+=($!)
 cp "$run/FirebaseCredentialsHrproSheduler.json" src/bin/Debug/net10.0/
 
 export ConnectionStrings__PeltabexHRAlerts="Server=127.0.0.1,14330;User ID=evdevik;Password=stub;Encrypt=False"
+for job in HRSalaryCalculationJob HRLeaveJob EvdeVikJob AttendancePushJob FirebaseTriggerJob BulkDocumentTriggerJob AutoAlertAndTriggerJob; do
+    export "Jobs__$job=true"
+done
 export QuartzScheduler__SalaryJobIntervalInSeconds=30 QuartzScheduler__LeaveJobIntervalInSeconds=30
 export QuartzScheduler__EvdeVikJobIntervalInSeconds=20 QuartzScheduler__AttendanceIntervalInSeconds=30
 export QuartzScheduler__FirebaseTriggerJobJobIntervalInSeconds=20 QuartzScheduler__BulkDocumentTriggerJobJobIntervalInSeconds=20
