@@ -65,8 +65,8 @@ public class SchedulerWorker : BackgroundService
     {
         _logger.LogInformation(SerilogConfig.LogEvents.ServiceLog, "SchedulerWorker stopping, shutting down Quartz...");
 
-        // Quartz is shut down before base.StopAsync cancels the sync loop.
-        await _jobScheduler.StopAsync();
+        // base.StopAsync cancels the sync loop and waits for it before Quartz is shut down.
         await base.StopAsync(cancellationToken);
+        await _jobScheduler.StopAsync();
     }
 }

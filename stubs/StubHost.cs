@@ -20,7 +20,7 @@ public sealed class StubHost : IAsyncDisposable
 {
     // The stand-ins' own accounts; the seed's rows carry the same keys, and one row a wrong one.
     private const string SmsKey = "sms-key", WhatsAppKey = "wa-key", PushKey = "push-key";
-    private const string DeviceUser = "device01", DevicePassword = "device-pass";
+    private const string DeviceUser = "device01", DevicePassword = "dev&ce#pass+1";
     private static readonly string[] DeviceEnrollIds = { "E001", "E002", "E003", "E101" };
     private static readonly HashSet<string> FcmDevices = new() { "device-token-1" };
 

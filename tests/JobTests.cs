@@ -97,6 +97,7 @@ public class JobTests : IAsyncLifetime
     [Fact]
     public async Task AttendancePush_StoresThePunchesOfActiveEmployees_WithTheirCompanyGuid()
     {
+        // The seed's device password holds "&", "#" and "+", which reach the API only when escaped.
         await Job<AttendancePushJob>().Execute(null!);
         Assert.Equal(new[] { "E001 6 1", "E002 6 1" },
             Query("SELECT EnrollId, COUNT(*), GUID FROM Attendance GROUP BY EnrollId, GUID").Select(r => $"{r[0]} {r[1]} {r[2]}"));

@@ -46,5 +46,5 @@ INSERT INTO CampaignDocuments (SrNo, Json, BaseURL, User_ID, Module_Id, Event_Id
     (2, '{"ReportName":"Form16","EmpId":8,"Year":"2026"}', @Web || '/', 'admin', 3, 22),
     (3, '{"EmpId":9}', @Web, 'admin', 3, 23);
 
-INSERT INTO AttendanceDevice VALUES (@Web || '/device/attendance?', 'device01', 'device-pass', -7, 1);
+INSERT INTO AttendanceDevice VALUES (@Web || '/device/attendance?', 'device01', 'dev&ce#pass+1', -7, 1);
 INSERT INTO Employees VALUES ('E001', 1, 1), ('E002', 1, 1), ('E003', 1, 0), ('E101', 2, 1);

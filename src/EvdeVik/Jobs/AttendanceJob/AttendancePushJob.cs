@@ -82,9 +82,9 @@ namespace EvdeVik.Jobs.AttendanceJob
                 {
                     string enrollId = emp["Emp_Code"].ToString();
 
-                    // Values are placed into the query unescaped, so attendenceUrl must already
-                    // end with "?" or "&". The password is masked only in the logged copy.
-                    string downloadUrl = $"{attendenceUrl}Startdate={startDate}&enddate={endDate}&username={userName}&password={password}&enrollid={enrollId}";
+                    // Values are escaped into the query, and attendenceUrl must already end with
+                    // "?" or "&". The password is masked only in the logged copy.
+                    string downloadUrl = $"{attendenceUrl}Startdate={startDate}&enddate={endDate}&username={Uri.EscapeDataString(userName)}&password={Uri.EscapeDataString(password)}&enrollid={Uri.EscapeDataString(enrollId)}";
                     string loggedUrl = $"{attendenceUrl}Startdate={startDate}&enddate={endDate}&username={userName}&password=*****&enrollid={enrollId}";
 
                     _logger.LogInformation(LogEvents.AttendancePush, "EnrollId: {EnrollId} DownloadUrl: {Url}", enrollId, loggedUrl);
