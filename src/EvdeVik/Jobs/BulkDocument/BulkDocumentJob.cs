@@ -60,13 +60,13 @@ namespace EvdeVik.Jobs.BulkDocument
                     doc.Module_Id = Convert.ToInt32(dr["Module_Id"].ToString());
                     doc.Event_Id = Convert.ToInt32(dr["Event_Id"].ToString());
 
-                    var res = await _repository.CampaignDocument_Update(doc);
+                    await _repository.CampaignDocument_Update(doc);
                 }
                 _logger.LogInformation(LogEvents.BulkDocumentJob, "BulkDocumentJob Completed");
             }
             catch (Exception ex)
             {
-                _logger.LogError(LogEvents.BulkDocumentJob, ex, "BulkDocumentJob Error", Array.Empty<object>());
+                _logger.LogError(LogEvents.BulkDocumentJob, ex, "BulkDocumentJob Error");
                 throw;
             }
         }
