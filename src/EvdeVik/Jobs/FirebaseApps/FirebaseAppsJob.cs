@@ -183,7 +183,7 @@ namespace EvdeVik.Jobs.FirebaseApps
                 var credential = GoogleCredential.FromJson(serviceAccountJson)
                     .CreateScoped("https://www.googleapis.com/auth/firebase.messaging");
 
-                var token = await ((ITokenAccess)credential.UnderlyingCredential)
+                var token = await credential.UnderlyingCredential
                     .GetAccessTokenForRequestAsync();
 
                 _cachedToken = token;
