@@ -53,7 +53,7 @@ namespace EvdeVik.Jobs.AttendanceJob
 
                 // daysBack is added, not subtracted, so the setting must be negative to look back:
                 // -7 on the 10th gives a start date of the 3rd.
-                DateTime startDateTime = DateTime.Now; startDateTime = startDateTime.AddDays(daysBack);
+                DateTime startDateTime = DateTime.Now.AddDays(daysBack);
                 string startDate = startDateTime.ToString("yyyy/MM/dd");
                 DateTime endDateTime = DateTime.Now;
                 string endDate = endDateTime.ToString("yyyy/MM/dd");
