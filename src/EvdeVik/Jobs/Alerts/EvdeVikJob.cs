@@ -20,11 +20,11 @@ namespace EvdeVik.Jobs.Alerts
         private readonly ILogger<EvdeVikJob> _logger;
         private readonly ILoggerFactory _loggerFactory;
 
-        public EvdeVikJob(IEvdeVikRepo repo, ILogger<EvdeVikJob> logger, ILoggerFactory loggerFactor)
+        public EvdeVikJob(IEvdeVikRepo repo, ILogger<EvdeVikJob> logger, ILoggerFactory loggerFactory)
         {
             _repository = repo;
             _logger = logger;
-            _loggerFactory = loggerFactor;
+            _loggerFactory = loggerFactory;
         }
         public async Task Execute(IJobExecutionContext context)
         {

@@ -17,12 +17,12 @@ namespace EvdeVik.Jobs.BulkDocument
     /// picked up twice by an overlapping trigger.
     /// </summary>
     [DisallowConcurrentExecution]
-    public class BulkDocumentJob(IEvdeVikRepo _repo, ILogger<BulkDocumentJob> logger) : IJob
+    public class BulkDocumentJob(IEvdeVikRepo repo, ILogger<BulkDocumentJob> logger) : IJob
     {
-        private readonly IEvdeVikRepo _repository = _repo;
+        private readonly IEvdeVikRepo _repository = repo;
         private readonly ILogger<BulkDocumentJob> _logger = logger;
 
-        public async Task Execute(IJobExecutionContext _context)
+        public async Task Execute(IJobExecutionContext context)
         {
             try
             {

@@ -28,10 +28,10 @@ namespace EvdeVik.Jobs.FirebaseApps
         private static DateTime _tokenExpiry = DateTime.MinValue;
         private static readonly SemaphoreSlim _tokenLock = new(1, 1);
 
-        public FirebaseAppsJob(IHRMRepository hrrepo, IEvdeVikRepo _repo, ILogger<FirebaseAppsJob> logger, IHttpClientFactory httpClientFactory)
+        public FirebaseAppsJob(IHRMRepository hrrepo, IEvdeVikRepo repo, ILogger<FirebaseAppsJob> logger, IHttpClientFactory httpClientFactory)
         {
             _hrrepo = hrrepo;
-            _repository = _repo;
+            _repository = repo;
             _logger = logger;
             _httpClientFactory = httpClientFactory;
         }

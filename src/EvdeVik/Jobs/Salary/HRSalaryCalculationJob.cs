@@ -23,12 +23,12 @@ namespace EvdeVik.Jobs.Salary
         private readonly IHRMRepository _repository;
         private readonly ILogger<HRSalaryCalculationJob> _logger;
 
-        public HRSalaryCalculationJob(IHRMRepository _repo, ILogger<HRSalaryCalculationJob> logger)
+        public HRSalaryCalculationJob(IHRMRepository repo, ILogger<HRSalaryCalculationJob> logger)
         {
-            _repository = _repo;
+            _repository = repo;
             _logger = logger;
         }
-        public async Task Execute(IJobExecutionContext _context)
+        public async Task Execute(IJobExecutionContext context)
         {
             try
             {
